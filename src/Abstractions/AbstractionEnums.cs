@@ -1,12 +1,5 @@
 namespace CyteBex.Core.Abstractions;
 
-public enum NetworkTelemetryEventKind
-{
-    Sent,
-    Received,
-    ConnectFailed
-}
-
 public enum ReputationBand
 {
     /// <summary>

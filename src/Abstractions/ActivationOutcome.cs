@@ -5,7 +5,10 @@ namespace CyteBex.Core.Abstractions;
 /// </summary>
 public enum ActivationOutcome
 {
-    /// <summary>The token is valid and currently active (or freshly issued).</summary>
+    /// <summary>
+    /// The token is valid and currently active (or freshly issued).
+    /// Activated is the zero value, so a default ActivationOutcome reads as Activated.
+    /// </summary>
     Activated,
 
     /// <summary>The token has the wrong shape.</summary>
@@ -28,6 +31,12 @@ public enum ActivationOutcome
 
     /// <summary>Anything unexpected happened on the server.</summary>
     InternalError,
+
+    /// <summary>The server understood the request and declined it.</summary>
+    Refused,
+
+    /// <summary>No answer was possible.</summary>
+    Unreachable,
 }
 
 /// <summary>

@@ -73,5 +73,5 @@ namespace CyteBex.Core.Abstractions
         IReadOnlyList<HostsEntry> Entries,
         int CustomMappingCount,
         bool IsEssentiallyDefault,
-        string? ReadError);
+        string? ReadError = null);
 }

@@ -49,4 +49,7 @@ public enum NetworkTelemetryEventKind
 
     /// <summary>An application received bytes through an established flow.</summary>
     Receive,
+
+    /// <summary>An application's connection attempt failed.</summary>
+    ConnectFailed,
 }

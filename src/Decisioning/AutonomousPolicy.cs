@@ -25,7 +25,7 @@ public sealed class AutonomousPolicy
     public AutonomousPolicy(AutonomyMode mode = AutonomyMode.Autonomous, ConformalGate? gate = null)
     {
         _mode = mode;
-        _gate = gate ?? new ConformalGate(500, alpha: 0.02, holdAlpha: 0.10);
+        _gate = gate ?? new ConformalGate(500, benignSignificance: 0.02, threatSignificance: 0.10);
     }
 
     public AutonomyMode Mode

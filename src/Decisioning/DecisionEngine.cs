@@ -58,8 +58,8 @@ public sealed class DecisionEngine : IDecisionEngine
 
         double? target = outcome switch
         {
-            DecisionOutcome.Rejected => 1.0, // false positive → push toward benign
-            DecisionOutcome.Confirmed or DecisionOutcome.Acknowledged => 0.0, // real → toward threat
+            DecisionOutcome.Whitelisted or DecisionOutcome.Trusted => 0.0, // false positive → push toward benign
+            DecisionOutcome.Blocked => 1.0, // real → toward threat
             _ => null
         };
         // Other outcomes still consume the id but teach nothing.

@@ -107,7 +107,7 @@ public sealed class FusingDecisionEngine : IDecisionEngine, IAutonomousAdvisor
         // Known-bad activity is observed with learning turned off.
         var readout = _learner.Observe(
             learning.EntityKind, learning.EntityId, features, learning.Sequence,
-            _time.GetLocalNow(), learning: !learning.KnownBad);
+            _time.GetLocalNow(), learn: !learning.KnownBad);
 
         // Probabilities at the ends of the scale are clamped by the fusion, so a base score of 100
         // reads as 0.9999 rather than certainty.
@@ -119,14 +119,14 @@ public sealed class FusingDecisionEngine : IDecisionEngine, IAutonomousAdvisor
             .Concat(DescribeContributions(fusion.Contributions))
             .ToArray();
 
-        var decision = _policy.Decide(adjusted, gentler: false, readout);
+        var decision = _policy.Decide(adjusted, moduleWouldActAnyway: false, readout);
         var now = _time.GetLocalNow();
         // Keyed by the inner decision id, which the returned verdict keeps, so a later outcome
         // calibrates against the fused score rather than the inner one.
         _pending[baseVerdict.DecisionId] = new PendingPolicy(decision.Action, adjusted, now);
         PruneStalePendingIfNeeded(now);
 
-        if (decision.Action is PolicyAction.AutoBlock or PolicyAction.Report)
+        if (decision.Action is PolicyAction.Act or PolicyAction.Watch)
         {
             RecordActivity(new AutonomousActivity(
                 now,
@@ -147,8 +147,8 @@ public sealed class FusingDecisionEngine : IDecisionEngine, IAutonomousAdvisor
         // Any other outcome leaves the pending entry in place for a later report or pruning.
         var malicious = outcome switch
         {
-            DecisionOutcome.Confirmed => (bool?)true,
-            DecisionOutcome.FalsePositive or DecisionOutcome.Dismissed => (bool?)false,
+            DecisionOutcome.Blocked => (bool?)true,
+            DecisionOutcome.Whitelisted or DecisionOutcome.Trusted or DecisionOutcome.Dismissed => (bool?)false,
             _ => null
         };
 

@@ -137,7 +137,7 @@ public static class ProcessKnowledgeBase
             WhyAttackersAbuseIt: "A single command line can install a remote .msi package straight over " +
                                  "HTTP, giving attackers a signed, built-in way to pull down and run a " +
                                  "malicious package."),
-    }.ToFrozenDictionary();
+    }.ToFrozenDictionary(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Background for <paramref name="processName"/>, or <c>null</c> if it isn't one of the

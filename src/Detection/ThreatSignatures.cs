@@ -146,10 +146,10 @@ public static partial class ThreatSignatures
     private static partial Regex DownloadCradle();
 
     /// <summary>
-    /// The terms must appear in this order on one line, because without RegexOptions.Singleline "."
-    /// does not match a newline.
+    /// The terms must appear in this order on one line, as in "vssadmin delete shadows /all /quiet",
+    /// because without RegexOptions.Singleline "." does not match a newline.
     /// </summary>
-    [GeneratedRegex(@"vssadmin.*shadows.*delete", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"vssadmin.*delete.*shadows", RegexOptions.IgnoreCase)]
     private static partial Regex ShadowCopyDeletion();
 
     /// <summary>

@@ -50,6 +50,9 @@ public sealed class PatternOfLifeStore
         get { using (_gate.EnterScope()) return _profiles.Count; }
     }
 
+    /// <summary>True once the vigil has closed.</summary>
+    public bool HasBaseline => BaselineAt is not null;
+
     /// <summary>When the vigil closed, or null while it is still open.</summary>
     public DateTimeOffset? BaselineAt
     {

@@ -153,9 +153,9 @@ public sealed class IdsScoringEngine : IEventProcessor
 
     private void ScoreSuspect(SecurityEvent securityEvent)
     {
-        // An unspecified indicator counts as a new connection at weight 5. Suspect events build
+        // An unset indicator (None) counts as a new connection at weight 5. Suspect events build
         // address scores but never alert on their own.
-        ThreatIndicator indicator = securityEvent.Indicator == ThreatIndicator.Unspecified
+        ThreatIndicator indicator = securityEvent.Indicator == ThreatIndicator.None
             ? ThreatIndicator.NewConnection
             : securityEvent.Indicator;
 
@@ -364,14 +364,14 @@ public sealed class IdsScoringEngine : IEventProcessor
             return;
         }
 
-        // Threat and Critical levels go out with Critical bus severity and Suspicious with Warn.
+        // Threat and Critical levels go out with Alert bus severity and Suspicious with Warn.
         // Address entities travel in RemoteAddress, all others in EntityId.
         _eventBus.Publish(new SecurityEvent
         {
             Kind = EventKind.IdsAlert,
             Message = $"IDS [{severity.ToString().ToUpperInvariant()}]: {entity.EntityId}",
             Detail = $"Score {score:0} · trigger {trigger} · evidence {string.Join(" | ", top)}",
-            Severity = severity >= ThreatSeverity.Threat ? Severity.Critical : Severity.Warn,
+            Severity = severity >= ThreatSeverity.Threat ? Severity.Alert : Severity.Warn,
             Source = SourceName,
             RemoteAddress = entity.Kind == EntityKind.Address ? entity.EntityId : null,
             EntityId = entity.Kind == EntityKind.Address ? null : entity.EntityId,
