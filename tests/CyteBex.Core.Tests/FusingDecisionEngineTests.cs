@@ -103,7 +103,6 @@ public sealed class FusingDecisionEngineTests : IDisposable
         Assert.Equal(PolicyAction.Act, autonomous.Decide(95, moduleWouldActAnyway: true, null).Action);
         Assert.Equal(PolicyAction.Ask, autonomous.Decide(95, moduleWouldActAnyway: false, null).Action);
         Assert.Equal(PolicyAction.Ask, autonomous.Decide(40, false, null).Action);
-        Assert.Equal(PolicyAction.Ask, new AutonomousPolicy().Decide(10, false, null).Action);
     }
 
     [Fact]

@@ -72,6 +72,19 @@ public sealed class IdsScoringEngineTests
     }
 
     [Fact]
+    public void SuspectEventsBuildAddressScoresWithoutAlerting()
+    {
+        for (var i = 0; i < 7; i++)
+        {
+            _engine.Process(Threat(ThreatIndicator.None, "203.0.113.7") with { Kind = EventKind.Suspect });
+        }
+
+        var row = Assert.Single(_engine.GetTable());
+        Assert.Equal((35d, ThreatSeverity.Suspicious), (row.Score, row.Severity));
+        Assert.Empty(_bus.Published);
+    }
+
+    [Fact]
     public void TrustedAddressProcessAndEntityStayUnscored()
     {
         _whitelist.Trusted.UnionWith(["203.0.113.7", "backup.exe", "wifi-aa"]);
