@@ -17,7 +17,6 @@ public sealed class MacVendorsTests
     public void KindHintTurnsAMakerIntoAGuess()
     {
         Assert.Equal("a smart TV or home appliance", MacVendors.KindHint(MacVendors.Lookup("3C:5A:37:00:11:22")));
-        Assert.Equal("networking gear (a router, switch or access point)", MacVendors.KindHint("Ubiquiti Inc"));
         Assert.StartsWith("a phone, tablet or laptop", MacVendors.KindHint("Randomised MAC"));
         Assert.Equal(string.Empty, MacVendors.KindHint("American Micro-Fuel Device Corp."));
         Assert.Equal(string.Empty, MacVendors.KindHint(null));

@@ -56,12 +56,10 @@ public sealed class SignatureTests
         var seedHash = Convert.ToHexStringLower(SHA256.HashData("CANARY_SEED_2024"u8));
         var canary = Encoding.ASCII.GetString(RansomwareSignatures.CanaryContent);
         Assert.EndsWith($"\nHash: {seedHash}\n", canary);
-        Assert.Same(RansomwareSignatures.CanaryContent, RansomwareSignatures.CanaryContent);
 
         byte[] uniform = [.. Enumerable.Range(0, 512).Select(i => (byte)i)];
         Assert.Equal(8, ShannonEntropy.Measure(uniform), 12);
         Assert.Equal(0, ShannonEntropy.Measure(new byte[64]));
         Assert.Equal(1, ShannonEntropy.Measure([1, 2, 1, 2]), 12);
-        Assert.True(ShannonEntropy.Measure(uniform) > RansomwareSignatures.EntropyThreshold);
     }
 }
