@@ -73,7 +73,7 @@ public static class DecisionBootstrap
         ThreatIndicator.SpywareProcess => 2.50,              // known indicator — §7.5.8
         ThreatIndicator.MaliciousUsbContent => 3.00,         // real threat — reaches threshold (SPEC §7.4.6)
         ThreatIndicator.DeauthAttack => 2.00,                // with unknown reason — corroboration required
-        ThreatIndicator.EvilTwin => 2.50,                    // spoofable — corroboration required
+        ThreatIndicator.EvilTwin => 2.00,                    // spoofable — corroboration required
         ThreatIndicator.UnknownWifiDevice => 1.00,           // contextual (SPEC §7.4.8)
         // DNS-agent detectors (F-BLOCK-6). Same weight classes as the analogous
         // network/file indicators: a malicious query is a behavioural pattern

@@ -16,6 +16,7 @@ public sealed class DecisionEngine : IDecisionEngine
     private readonly DecisionWeightsStore _store;
     private readonly IReadOnlyDictionary<string, PersistedModel> _persisted;
     private readonly Lock _modelsGate = new();
+    private readonly Lock _saveGate = new();
     private readonly Dictionary<ThreatIndicator, OnlineLinearModel> _models = new();
     private readonly ConcurrentDictionary<Guid, PendingDecision> _pending = new();
 
@@ -103,6 +104,9 @@ public sealed class DecisionEngine : IDecisionEngine
 
     private void Persist()
     {
+        // Held from snapshot to save, so saves land in snapshot order and an older snapshot never
+        // overwrites a newer file.
+        using var saving = _saveGate.EnterScope();
         Dictionary<string, PersistedModel> snapshot;
         lock (_modelsGate)
         {

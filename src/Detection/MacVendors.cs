@@ -332,11 +332,16 @@ public static class MacVendors
         for (var line = reader.ReadLine(); line is not null; line = reader.ReadLine())
         {
             // Expected line shape: six hex digits, a tab, then the vendor name. Example:
-            // "3C5A37\tSamsung" stores "3C5A37" → "Samsung". Shorter lines, or lines without a tab
-            // at index 6, are skipped. A later duplicate prefix overwrites an earlier one.
+            // "3C5A37\tSamsung" stores "3C5A37" → "Samsung". IEEE's own oui.txt gives the same as
+            // "3C5A37     (base 16)\t\tSamsung". Other lines are skipped. A later duplicate prefix
+            // overwrites an earlier one.
             if (line.Length > 7 && line[6] == '\t')
             {
                 table[line[..6]] = line[7..];
+            }
+            else if (line.IndexOf("(base 16)", StringComparison.Ordinal) is var at and > 6)
+            {
+                table[line[..6]] = line[(at + 9)..].Trim();
             }
         }
     }

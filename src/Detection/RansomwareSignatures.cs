@@ -46,7 +46,7 @@ public static partial class RansomwareSignatures
     /// </summary>
     public static readonly FrozenSet<string> RansomNoteNames = new[]
     {
-        "readme.txt", "readme.html", "how_to_decrypt.txt", "how_to_recover.txt",
+        "how_to_decrypt.txt", "how_to_recover.txt",
         "decrypt_instructions.txt", "recovery_file.txt", "!readme.txt", "_readme.txt",
         "ransom.txt", "files_encrypted.txt", "restore_files.txt",
         "your_files_are_encrypted.txt", "decrypt.txt", "help_decrypt.html",

@@ -167,7 +167,7 @@ public static partial class ThreatSignatures
     [GeneratedRegex(@"-nop\s+-w\s+hidden|-windowstyle\s+hidden", RegexOptions.IgnoreCase)]
     private static partial Regex HiddenWindow();
 
-    [GeneratedRegex(@"bypass.*executionpolicy", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"bypass.*executionpolicy|executionpolicy.*bypass", RegexOptions.IgnoreCase)]
     private static partial Regex ExecutionPolicyBypass();
 
     [GeneratedRegex(@"mimikatz|sekurlsa|lsadump", RegexOptions.IgnoreCase)]

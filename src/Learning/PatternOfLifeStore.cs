@@ -215,25 +215,27 @@ public sealed class PatternOfLifeStore
     {
         // Snapshot under the store lock, write under a separate one: a JSON
         // rewrite must not stall observe calls, but two writers must not
-        // share a temp path either.
+        // share a temp path either. The write lock is taken before the
+        // snapshot, so saves land in snapshot order and an older one never
+        // overwrites a newer file.
         try
         {
-            // SavedAt uses the local offset, not UTC.
-            PatternOfLifePayload payload;
-            using (_gate.EnterScope())
-            {
-                payload = new PatternOfLifePayload
-                {
-                    MachineId = _machine.Id,
-                    BaselineAt = _baselineAt,
-                    SavedAt = DateTimeOffset.Now,
-                    // Rounded at the boundary by ToDto.
-                    Entities = _profiles.Values.Select(ToDto).ToList(),
-                };
-            }
-
             using (_saveGate.EnterScope())
             {
+                // SavedAt uses the local offset, not UTC.
+                PatternOfLifePayload payload;
+                using (_gate.EnterScope())
+                {
+                    payload = new PatternOfLifePayload
+                    {
+                        MachineId = _machine.Id,
+                        BaselineAt = _baselineAt,
+                        SavedAt = DateTimeOffset.Now,
+                        // Rounded at the boundary by ToDto.
+                        Entities = _profiles.Values.Select(ToDto).ToList(),
+                    };
+                }
+
                 var directory = Path.GetDirectoryName(_path);
                 // The directory is created before writing; this does nothing if it already exists.
                 // It is skipped when the path has no directory part.

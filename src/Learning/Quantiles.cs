@@ -435,10 +435,9 @@ public sealed class TimeCycleHistogram
 
     private void ApplyDecay(DateTimeOffset now)
     {
-        if ((_lastDecayed ?? _lastObserved) is not { } last)
-        {
-            return;
-        }
+        // The first call starts the decay clock. Elapsed time is then counted from the last decay,
+        // not the last observation, so a stream of observations under an hour apart still fades.
+        var last = _lastDecayed ??= _lastObserved ?? now;
 
         // An earlier, out-of-order timestamp gives a negative elapsed time and falls under the
         // one-hour check, so decay never runs backwards.

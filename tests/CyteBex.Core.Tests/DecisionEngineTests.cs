@@ -25,6 +25,10 @@ public sealed class DecisionEngineTests : IDisposable
         // bias 2.5 + 0.05 × 40
         Assert.Equal(100 / (1 + Math.Exp(-4.5)), verdict.Score, 9);
         Assert.Equal(["DistinctPortCount=40"], verdict.Reasons);
+
+        // A spoofable evil-twin sighting alone stays under the 2.25 threshold.
+        Assert.True(NewEngine().Evaluate(ThreatIndicator.EvilTwin, new Dictionary<string, double>()).Score
+            < 100 / (1 + Math.Exp(-2.25)));
     }
 
     [Fact]

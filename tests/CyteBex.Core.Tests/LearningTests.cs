@@ -66,6 +66,20 @@ public sealed class LearningTests : IDisposable
     }
 
     [Fact]
+    public void TimingFadesUnderASteadyStream()
+    {
+        var store = NewStore();
+        for (var i = 0; i < 90 * 48; i++)
+        {
+            store.Observe(Host, Rate(1), null, Start.AddMinutes(30 * i));
+        }
+
+        // Ninety days at a 30-day half-life keep well under half of the raw count.
+        var timing = store.TryGetProfile(Host)!.Timing;
+        Assert.True(timing.Total < timing.Count / 2, $"total {timing.Total} of {timing.Count}");
+    }
+
+    [Fact]
     public void PruneDropsEntitiesNotSeenSinceTheCutoff()
     {
         var store = NewStore();

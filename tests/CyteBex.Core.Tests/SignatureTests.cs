@@ -27,7 +27,11 @@ public sealed class SignatureTests
         Assert.True(Flagged("wmic shadowcopy delete"));
         Assert.False(Flagged("powershell -enc short"));
         Assert.False(Flagged("vssadmin list shadows"));
+        Assert.True(Flagged("powershell -ExecutionPolicy Bypass -File run.ps1"));
         Assert.Contains(RansomwareSignatures.RecoveryDestructionPatterns, r => r.IsMatch("wbadmin delete catalog -quiet"));
+        IReadOnlySet<string> notes = RansomwareSignatures.RansomNoteNames;
+        Assert.Contains("_README.txt", notes);
+        Assert.DoesNotContain("README.txt", notes);
     }
 
     [Fact]

@@ -114,7 +114,8 @@ public sealed class DriftGovernor
 
         if (!_streams.TryGetValue(streamKey, out var state))
         {
-            state = new StreamState(_detectorFactory());
+            // Stamped before the trim, so the new stream is the freshest and never the one shed.
+            state = new StreamState(_detectorFactory()) { LastObservedAt = now };
             _streams[streamKey] = state;
             TrimIfNeeded();
         }
